@@ -396,7 +396,7 @@ public partial class App : Application
         // lock are released before shutdown, because _services never takes ownership of them.
         if (account.RequireSignIn && account.Snapshot?.Authorized != true)
         {
-            var login = SupportWindows.CreateAccount(account, firstRun: true);
+            var login = SupportWindows.CreateAccount(account, requireLogin: true);
             if (login.ShowDialog() != true)
             {
                 account.Dispose();

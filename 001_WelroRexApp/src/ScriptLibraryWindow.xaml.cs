@@ -527,7 +527,7 @@ public sealed class ScriptLibraryWindow : Window
         var selected = _list.SelectedItems.Cast<LibraryScript>().ToArray();
         var single = selected.Length == 0;
         // 空选择表示清空整个回收站，包括未在当前筛选中显示的稿件。
-        var ids = (single ? _store.GetTrashIds() : selected.Select(s => s.Id).ToArray()) as IReadOnlyCollection<long>;
+        var ids = (single ? (IReadOnlyCollection<long>?)_store.GetTrashIds() : selected.Select(s => s.Id).ToArray()) as IReadOnlyCollection<long>;
         if (ids is null) { _status.Text = "无法读取回收站，请稍后重试。"; return; }
         if (ids.Count == 0) { _status.Text = "回收站已经为空。"; return; }
         // The wording depends on the case: the whole trash, one named script, or a count of

@@ -163,10 +163,10 @@ public sealed class SettingsWindow : Window
             FontFamily = FontCatalog.Ui
         };
         mic.Items.Add("自动选择 · 默认输入优先，无声时尝试其他设备");
-        foreach (var d in devices) mic.Items.Add(d.name);
+        foreach (var d in devices) mic.Items.Add(d.Name);
         // When the saved name is not in the list, FindIndex returns -1, so the index becomes 0.
         // The check below tells that case apart from an empty name meaning automatic.
-        mic.SelectedIndex = string.IsNullOrEmpty(_s.MicrophoneName) ? 0 : devices.FindIndex(d => d.name == _s.MicrophoneName) + 1;
+        mic.SelectedIndex = string.IsNullOrEmpty(_s.MicrophoneName) ? 0 : devices.FindIndex(d => d.Name == _s.MicrophoneName) + 1;
         if (mic.SelectedIndex == 0 && !string.IsNullOrEmpty(_s.MicrophoneName))
         {
             // Shows the missing device as an extra item after all real devices, so the saved
@@ -180,7 +180,7 @@ public sealed class SettingsWindow : Window
             // Index 0 means automatic and 1..Count map to devices. The appended unavailable entry
             // lies beyond Count and is ignored, so selecting it keeps the saved name.
             if (mic.SelectedIndex >= 0 && mic.SelectedIndex <= devices.Count)
-                _s.MicrophoneName = mic.SelectedIndex == 0 ? "" : devices[mic.SelectedIndex - 1].name;
+                _s.MicrophoneName = mic.SelectedIndex == 0 ? "" : devices[mic.SelectedIndex - 1].Name;
         };
         root.Children.Add(mic);
         root.Children.Add(new TextBlock
