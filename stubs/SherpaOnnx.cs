@@ -78,7 +78,7 @@ public sealed class OnlineRecognizer : IDisposable
         {
             stream.Voiced += seconds;
             stream.Quiet = 0;
-            var end = Math.Min(_transcript.Length, stream.Start + (int)(stream.Voiced * CharactersPerSecond));
+            var end = Math.Min(_transcript.Length, stream.Start + (int)(stream.Voiced * CharactersPerSecond + 1e-6));
             stream.Text = _transcript[stream.Start..Math.Max(stream.Start, end)];
             _cursor = Math.Max(_cursor, end);
         }
