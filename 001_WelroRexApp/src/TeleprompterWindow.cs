@@ -51,7 +51,7 @@ public sealed class TeleprompterWindow : Window
     private SherpaStreamingAsr? _asr;
     private MicCapture? _mic;
     private MicTest? _micTest;
-    private int _device;
+    private int _device, _silentSwitches;
     private DateTime _micStartedAt;
     private volatile bool _feeding, _heard;
     private double _levelValue;
@@ -508,14 +508,14 @@ public sealed class TeleprompterWindow : Window
         if (_feeding) _asr?.Feed(samples);
     }
 
-    /// <summary>自动选择时：默认输入开了 8 秒仍无声，就轮换到下一个输入设备。</summary>
+    /// <summary>自动选择时：当前输入开了 8 秒仍无声，就换下一个输入设备，每个设备最多试一次。</summary>
     private void CheckSilentDevice()
     {
         if (!string.IsNullOrEmpty(_settings.MicrophoneName) || _heard || _mic is not { IsRunning: true }
             || (DateTime.UtcNow - _micStartedAt).TotalSeconds < 8) return;
         var devices = MicCapture.ListDevices();
-        if (devices.Count < 2 && _device >= 0) { _heard = true; return; }
-        if (devices.Count == 0) return;
+        if (_silentSwitches >= devices.Count || (devices.Count == 1 && _device >= 0)) return;
+        _silentSwitches++;
         var next = devices[(devices.FindIndex(d => d.Index == _device) + 1) % devices.Count];
         StartMic(next.Index);
         ShowHint("当前输入没有声音，已尝试：" + next.Name);

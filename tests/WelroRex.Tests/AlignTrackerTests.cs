@@ -88,6 +88,17 @@ public sealed class AlignTrackerTests
     }
 
     [Fact]
+    public void SteppingBackIntoThePreviousLinesTailKeepsTheLine()
+    {
+        var tracker = Tracker();
+        tracker.Seek(1);
+        var tail = tracker.Update("今天给大家带来一款新品");
+        Assert.Equal(("follow", 1), (tail.Action, tail.Line));
+        var earlier = tracker.Update("欢迎来到我们的直播间今天");
+        Assert.Equal(0, earlier.Line);
+    }
+
+    [Fact]
     public void ScriptFinishedNeedsTheLastLineReadOrTheEnd()
     {
         Assert.False(AlignTracker.IsScriptFinished(8, 20, 20, 9, false));

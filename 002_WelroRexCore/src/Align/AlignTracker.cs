@@ -483,10 +483,11 @@ public sealed class AlignTracker
             {
                 // The tail is a quarter of the line's tokens but at least 3; for example, a
                 // 20-token line has a tail of 5.
-                int tail = Math.Max(3, (_s.LineEnd[_line] - _s.LineStart[_line]) * 25 / 100);
+                int tail = Math.Max(3, (_s.LineEnd[ln] - _s.LineStart[ln]) * 25 / 100);
                 // Stepping back one line only changes the line when the position is not within the
-                // current line's tail, which stops the line from flickering at line boundaries.
-                if (_pos <= _s.LineEnd[_line] - tail) _line = ln;
+                // tail of the line stepped back to, which stops the line from flickering at line
+                // boundaries.
+                if (_pos < _s.LineEnd[ln] - tail) _line = ln;
             }
         }
         (res.K, res.L) = InLine(_pos, _line);
