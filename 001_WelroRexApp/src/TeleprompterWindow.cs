@@ -22,6 +22,7 @@ public sealed class TeleprompterWindow : Window
 {
     private static readonly double[] BackdropSteps = [0.25, 0.5, 0.75, 0.95];
     private static readonly double[] SpeedSteps = [0.3, 0.5, 0.8, 1.2];
+    private const string Finished = "本稿已读完";
 
     private readonly AppSettings _settings = AppSettings.Load();
     private readonly ScriptStore _store;
@@ -40,7 +41,7 @@ public sealed class TeleprompterWindow : Window
     private string[] _lines = [];
     private long _revision;
     private int _line, _k;
-    private bool _paused, _dismissed, _guideVisible = true, _through, _excluded;
+    private bool _paused, _dismissed, _guideVisible = true, _through, _excluded, _closed;
     private string _status = "", _flash = "";
     private DateTime _flashUntil;
     private PromptMirrorWindow? _mirror;
@@ -319,6 +320,7 @@ public sealed class TeleprompterWindow : Window
         window.Closed += (_, _) =>
         {
             _settingsWindow = null;
+            if (_closed) return;
             RegisterHotkeys();
             // 更换麦克风在关闭设置后生效。
             if (microphone != _settings.MicrophoneName) { StopMic(); UpdateVoiceState(); }
@@ -567,8 +569,8 @@ public sealed class TeleprompterWindow : Window
         if (final)
         {
             var result = _tracker.Update(text);
-            if (AlignTracker.IsScriptFinished(result.Line, result.K, result.L, _script.LineStart.Length - 1, _tracker.AtEnd))
-                _status = "本稿已读完";
+            var finished = AlignTracker.IsScriptFinished(result.Line, result.K, result.L, _script.LineStart.Length - 1, _tracker.AtEnd);
+            if (finished || _status == Finished) _status = finished ? Finished : "";
             if (!result.Moved) return;
             (line, k) = (result.Line, result.K);
         }
@@ -768,13 +770,14 @@ public sealed class TeleprompterWindow : Window
 
     private void Shutdown()
     {
+        _closed = true;
+        _settingsWindow?.Close();
         _tick.Stop();
         var handle = new WindowInteropHelper(this).Handle;
         foreach (var id in _hotkeys.Keys) NativeMethods.UnregisterHotKey(handle, id);
         _hotkeys.Clear();
         _restore?.Close();
         _mirror?.Close();
-        _settingsWindow?.Close();
         _micTest?.Dispose();
         _feeding = false;
         StopMic();
