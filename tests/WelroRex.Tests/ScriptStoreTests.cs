@@ -123,7 +123,7 @@ public sealed class ScriptStoreTests : IDisposable
 
         store.SaveProgress(id, 1, 2);
         Assert.Null(store.GetProgress(id));
-        Thread.Sleep(ScriptStore.FlushIntervalMs + 700);
+        Assert.True(SpinWait.SpinUntil(() => store.GetProgress(id) != null, ScriptStore.FlushIntervalMs * 5));
         Assert.Equal((1, 2), store.GetProgress(id));
 
         store.SaveProgress(id, 2, 0);
