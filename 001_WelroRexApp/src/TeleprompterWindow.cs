@@ -754,14 +754,13 @@ public sealed class TeleprompterWindow : Window
         }
     }
 
-    /// <summary>录屏排除：提词屏、恢复按钮和分身一起从屏幕采集里隐藏或恢复。</summary>
+    /// <summary>录屏排除：提词屏和恢复按钮一起从屏幕采集里隐藏或恢复；分身始终自行排除，不随此设置。</summary>
     private void SetExcluded(bool excluded)
     {
         _excluded = excluded;
         var affinity = excluded ? NativeMethods.WdaExcludeFromCapture : NativeMethods.WdaNone;
         var ok = NativeMethods.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, affinity);
         _restore?.SetCaptureExcluded(excluded);
-        if (_mirror != null) NativeMethods.SetWindowDisplayAffinity(new WindowInteropHelper(_mirror).Handle, affinity);
         if (!ok) RunLog.Write("提词屏采集排除设置失败");
         ShowHint(!ok ? "录屏隐藏设置失败" : excluded ? "录屏隐藏：已开启" : "录屏隐藏：已关闭");
     }
