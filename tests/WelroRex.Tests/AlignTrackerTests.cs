@@ -113,6 +113,7 @@ public sealed class AlignTrackerTests
         Assert.Equal("原价\u0002129\u0003元", ScriptText.Normalize("原价一百二十九元"));
         Assert.Equal("\u00023.14\u0003", ScriptText.Normalize("三点一四"));
         Assert.Equal("\u00022005\u0003", ScriptText.Normalize("两千零五"));
+        Assert.Equal("\u00022024\u0003年", ScriptText.Normalize("二零二四年"));
         Assert.Equal(["价", "\u000299.5", "元", "\u0004abc"], ScriptText.Tokenize("价：99.5元，ABC！"));
         Assert.Equal("不开始好的", AlignTracker.CollapseRepeats("不不不不开始好的的的"));
     }

@@ -57,6 +57,12 @@ public sealed class SpeechTests : IDisposable
         var cut = NextSegment(events);
         Assert.Equal("时长", cut.Reason);
         Assert.StartsWith("三四五六", cut.Text);
+
+        asr.Stop();
+        asr.Start();
+        Feed(asr, 0.3f, 0.5);
+        Feed(asr, 0, 1.0);
+        Assert.Equal("一二", NextSegment(events).Text);
     }
 
     [Fact]

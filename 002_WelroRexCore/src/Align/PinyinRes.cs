@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using TinyPinyin;
 
 namespace WelroRex.Core.Align;
@@ -79,7 +80,7 @@ public static class PinyinRes {
         if (a == b) return 1;
         // Needs non-empty readings: a[0] throws on an empty string. "#num:3" against "#num:3.0"
         // parses equal and scores 1.
-        if(a[0]=='#'||b[0]=='#') return (a.StartsWith("#num:", StringComparison.Ordinal)&&b.StartsWith("#num:", StringComparison.Ordinal)) ? ((double.TryParse(a[5..],out var x)&&double.TryParse(b[5..],out var y)&&Math.Abs(x-y)<1e-9) ? 1.0 : 0.25) : 0.05; // 两个数字：数值相等 1，否则 0.25；其他带标记读音 0.05
+        if(a[0]=='#'||b[0]=='#') return (a.StartsWith("#num:", StringComparison.Ordinal)&&b.StartsWith("#num:", StringComparison.Ordinal)) ? ((double.TryParse(a[5..],NumberStyles.Float,CultureInfo.InvariantCulture,out var x)&&double.TryParse(b[5..],NumberStyles.Float,CultureInfo.InvariantCulture,out var y)&&Math.Abs(x-y)<1e-9) ? 1.0 : 0.25) : 0.05; // 两个数字：数值相等 1，否则 0.25；其他带标记读音 0.05
         var (ca, va) = SplitPy(a); var (cb, vb) = SplitPy(b);
         var consEq = ConsEq.GetValueOrDefault(ca,ca)==ConsEq.GetValueOrDefault(cb,cb);
         var vowEq = VowelEq.GetValueOrDefault(va,va)==VowelEq.GetValueOrDefault(vb,vb);

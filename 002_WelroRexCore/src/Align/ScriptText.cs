@@ -64,17 +64,17 @@ public static partial class ScriptText {
         return toks;
     }
 
-    static int CnInt(string s) {
+    static long CnInt(string s) {
         long total = 0, section = 0, digit = 0;
         foreach (var ch in s) {
-            if (CnDigit.TryGetValue(ch, out var d)) digit = d;
+            if (CnDigit.TryGetValue(ch, out var d)) digit = digit * 10 + d;
             else if (ch == '十') { section += (digit == 0 ? 1 : digit) * 10; digit = 0; }
             else if (ch == '百') { section += (digit == 0 ? 1 : digit) * 100; digit = 0; }
             else if (ch == '千') { section += (digit == 0 ? 1 : digit) * 1000; digit = 0; }
             else if (ch == '万') { section += digit; total += section * 10000; section = 0; digit = 0; }
             else if (ch == '亿') { section += digit; total = (total + section) * 100000000; section = 0; digit = 0; }
         }
-        return (int)(total + section + digit);
+        return total + section + digit;
     }
 
     static string CnToNum(string s) {

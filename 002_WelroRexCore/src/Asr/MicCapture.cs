@@ -115,6 +115,7 @@ public sealed class MicTest : IDisposable
     public const int DurationMs = 10000;
     private MicCapture? _capture;
     private NAudio.Wave.WaveFileWriter? _writer;
+    private readonly object _writerLock = new();
     private readonly System.Diagnostics.Stopwatch _sw = new();
     private volatile bool _running;
     private double _peak, _sumSq;
@@ -146,8 +147,11 @@ public sealed class MicTest : IDisposable
 
     private void OnData(float[] samples)
     {
-        if (!_running || _writer == null) return;
-        _writer.WriteSamples(samples, 0, samples.Length);
+        lock (_writerLock)
+        {
+            if (!_running || _writer == null) return;
+            _writer.WriteSamples(samples, 0, samples.Length);
+        }
         int n = samples.Length;
         double sumSq = 0;
         foreach (float s in samples)
@@ -178,8 +182,12 @@ public sealed class MicTest : IDisposable
     {
         try { _capture?.Dispose(); } catch { }
         _capture = null;
-        try { _writer?.Dispose(); } catch { }
-        _writer = null;
+        // Under the lock so a block being written on the audio thread finishes first.
+        lock (_writerLock)
+        {
+            try { _writer?.Dispose(); } catch { }
+            _writer = null;
+        }
         _sw.Reset();
     }
 

@@ -43,7 +43,7 @@ public sealed class SherpaStreamingAsr : ISpeechRecognizer
     private readonly SherpaAsrOptions _opt;
     private Thread? _loop;
     private CancellationTokenSource? _cts;
-    private readonly BlockingCollection<(long Epoch, float[] Samples)> _queue;
+    private BlockingCollection<(long Epoch, float[] Samples)> _queue;
     private long _streamEpoch;
     private readonly object _deliveryLock = new();
     private double _segS;
@@ -122,6 +122,8 @@ public sealed class SherpaStreamingAsr : ISpeechRecognizer
     {
         // Start is idempotent; a second call keeps the existing recognizer.
         if (_recognizer != null) return;
+        // A queue completed by an earlier Stop is replaced, so a restarted loop has audio to read.
+        if (_queue.IsAddingCompleted) _queue = new(_opt.QueueCapacityBlocks);
         string dir = EffectiveModelDir(_opt.ModelDir);
         string tokens = Path.Combine(dir, "tokens.txt");
         if (!File.Exists(tokens)) throw new FileNotFoundException("模型目录不完整（缺 tokens.txt）。当前: " + dir);

@@ -49,7 +49,8 @@ public sealed class ProcessWatchdog : IDisposable
 
         // The first sample runs one Interval after Start, not immediately. Later changes to
         // Interval do not affect a running timer.
-        _timer = new Timer(_ => RunOnce(), null, Interval, Interval);
+        // A callback still running when Dispose releases the Process ends quietly.
+        _timer = new Timer(_ => { try { RunOnce(); } catch (InvalidOperationException) { /* 已 Dispose */ } }, null, Interval, Interval);
     }
 
     /// <summary>执行一次采集：读取工作集/句柄数/GDI/USER，超阈值先 GC.Collect 再复测。直接返回采样结果。</summary>
@@ -95,11 +96,12 @@ public sealed class ProcessWatchdog : IDisposable
         var over = Over(rss, gdi, handles);
         // A sample counts toward the streak only if it is still over after the forced collection;
         // any sample under every threshold resets the streak to zero.
-        _consecutive = over ? _consecutive + 1 : 0;
+        int streak;
+        lock (_lock) streak = _consecutive = over ? _consecutive + 1 : 0;
         // With BreachLimit 3 and a 30 s Interval, the first alert comes on the third consecutive
         // over sample, about 90 s after the first breach. It then repeats on every further over
         // sample rather than once.
-        var alert = over && _consecutive >= BreachLimit;
+        var alert = over && streak >= BreachLimit;
         var s = new WatchdogSample(DateTime.Now, rss, handles, gdi, user, over, alert);
 
         // Subscriber exceptions are swallowed so that a failing handler cannot stop the timer
@@ -121,7 +123,7 @@ public sealed class ProcessWatchdog : IDisposable
     {
         _timer?.Dispose();
         _timer = null;
-        _proc.Dispose();
+        lock (_lock) _proc.Dispose();
     }
 
     private const uint GR_GDIOBJECTS = 0u;
