@@ -150,7 +150,10 @@ public sealed class AppServices : IDisposable
         // The flag is set before the window is created, so a ShowPrompt call during construction
         // does not start a second session.
         _promptAlive = true;
-        var w = _promptFactory();
+        TeleprompterWindow w;
+        // A factory that throws leaves no session behind, so a later ShowPrompt can try again.
+        try { w = _promptFactory(); }
+        catch { _promptAlive = false; throw; }
         Prompt = w;
         w.Closing += (_, e) =>
         {
@@ -259,7 +262,9 @@ public sealed class AppServices : IDisposable
 
     public void ShowPrompt()
     {
-        if (Prompt == null || !_promptAlive) { StartLive(); return; }
+        // While the window is still being constructed (live but Prompt not yet set) there is
+        // nothing to show, and starting again would recurse.
+        if (Prompt == null || !_promptAlive) { if (!_promptAlive) StartLive(); return; }
         Prompt.MarkRevealed();     // 托盘点击也须解除自动隐藏
         Windows.ShowExisting(Prompt);
         Prompt.ReassertTopmost();  // 重申提词窗最上层，避免被其它窗/全屏应用盖住

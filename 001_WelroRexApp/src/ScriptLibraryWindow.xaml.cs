@@ -293,8 +293,9 @@ public sealed class ScriptLibraryWindow : Window
             }
         }));
         // MoveScript returns false when a drag crosses between pinned and unpinned scripts. The
-        // list is refreshed either way, so it shows the stored order.
-        ScriptOrdering.Attach(_list, item => (item as LibraryScript)?.Id, (from, to) => { if (!FinishPreview()) return; if (!_store.MoveScript(from, to)) _status.Text = "请在同一分组内排序：置顶稿件和普通稿件分别排列。"; Refresh(); });
+        // list is refreshed either way, so it shows the stored order; the warning is set after the
+        // refresh, which rewrites the status line.
+        ScriptOrdering.Attach(_list, item => (item as LibraryScript)?.Id, (from, to) => { if (!FinishPreview()) return; var moved = _store.MoveScript(from, to); Refresh(); if (!moved) _status.Text = "请在同一分组内排序：置顶稿件和普通稿件分别排列。"; });
         // Closing is cancelled when the user cancels the unsaved-changes prompt or the save fails.
         Closing += (_, e) => { if (!FinishPreview()) e.Cancel = true; };
         Refresh();

@@ -306,7 +306,7 @@ public sealed class LinePool
             BuildRows();
         if (changed)
             _renderedLine = -1;
-        Render();
+        Render(Current);
     }
 
     private double GuideY()
