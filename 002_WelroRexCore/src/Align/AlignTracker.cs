@@ -132,7 +132,7 @@ public sealed class AlignTracker
         return result;
     }
 
-    // Q3 近邻窗：候选为空时锚在当前位置附近找（含回退后退），而不是放弃
+    // 近邻窗：候选为空时锚在当前位置附近找（含回退后退），而不是放弃
     private List<int> LocalCandidates(List<string> toks, int back, int fwd)
     {
         int K = toks.Count;
@@ -245,9 +245,9 @@ public sealed class AlignTracker
         res.Delta = delta;
         // Frames shorter than MinLenJump only get ShortTune (10) as their follow tolerance instead
         // of JumpDist (25), because few tokens match in too many places.
-        int minLenJump = n >= _c.MinLenJump ? _c.JumpDist : _c.ShortTune;
+        int followTolerance = n >= _c.MinLenJump ? _c.JumpDist : _c.ShortTune;
 
-        if (Math.Abs(delta) <= minLenJump)
+        if (Math.Abs(delta) <= followTolerance)
         {
             if (res.Score < _c.FollowScore) { res.Action = "hold"; return res; }
             _pending = null;

@@ -33,8 +33,8 @@ namespace WelroRex.Core.Storage
                 check.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='script_metadata'";
                 // True when the script_metadata table does not exist yet, meaning the library
                 // tables below are being created for the first time on this file.
-                bool existing = Convert.ToInt64(check.ExecuteScalar()) == 0;
-                if (existing)
+                bool libraryMissing = Convert.ToInt64(check.ExecuteScalar()) == 0;
+                if (libraryMissing)
                 {
                     check.CommandText = "SELECT COUNT(*) FROM scripts";
                     // Only a database that already holds scripts is copied aside; an empty one
@@ -547,7 +547,7 @@ CREATE TABLE IF NOT EXISTS progress(
                 if (_stop || !_pending.HasValue) continue;
                 // For example, a cursor enqueued 300 ms ago leaves 700 ms to sleep. The result is
                 // zero or negative once the second has passed.
-                long remainingMs = (long)FlushIntervalMs - (DateTime.UtcNow.Ticks - _pendingSinceUtcTicks) / TimeSpan.TicksPerMillisecond;
+                long remainingMs = FlushIntervalMs - (DateTime.UtcNow.Ticks - _pendingSinceUtcTicks) / TimeSpan.TicksPerMillisecond;
                 if (remainingMs > 0 && !_stop) Thread.Sleep(TimeSpan.FromMilliseconds(remainingMs));
                 // A SaveProgress during the sleep only replaces the value. The newest cursor is
                 // what gets written.

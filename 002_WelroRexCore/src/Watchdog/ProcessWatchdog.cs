@@ -116,7 +116,7 @@ public sealed class ProcessWatchdog : IDisposable
 
         // Crossing any one threshold is enough; the USER object count is reported but never
         // compared.
-        bool Over(long r, int q, int h) => r > RssThreshold || q > GdiThreshold || h > HandleThreshold;
+        bool Over(long r, int g, int h) => r > RssThreshold || g > GdiThreshold || h > HandleThreshold;
     }
 
     public void Dispose()
