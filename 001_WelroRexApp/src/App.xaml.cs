@@ -175,7 +175,7 @@ public sealed class AppServices : IDisposable
         };
         Windows.ShowNew(w);
         Tray.SetLive(true, w.IsPaused);
-        RunLog.Write("提词窗已打开（I0-A：语音链路随提词窗启动）");
+        RunLog.Write("提词窗已打开（语音链路随提词窗启动）");
     }
 
     /// <summary>提词窗加载/切稿时推送当前稿件与材料到题库（自动匹配上下文）。</summary>
@@ -283,7 +283,7 @@ public sealed class AppServices : IDisposable
                 "退出页伴", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
             if (r != MessageBoxResult.Yes) { RunLog.Write("退出已取消（直播中二次确认选了否）"); return; }
             _exitConfirmed = true;
-            RunLog.Write("退出确认：end_reason=manual（I0-C 起写入 sessions 表）");
+            RunLog.Write("退出确认：end_reason=manual");
         }
         // This is set even when no confirmation was asked, so the prompt window's Closing handler
         // lets the close through instead of cancelling it.
@@ -417,7 +417,7 @@ public partial class App : Application
         account.KeepFresh();
         if (dataWarning != null)
             System.Windows.MessageBox.Show(dataWarning, "页伴资料导入", MessageBoxButton.OK, MessageBoxImage.Information);
-        RunLog.Write($"==== 启动（I0-A）到提词窗首帧 {swStart.ElapsedMilliseconds}ms ====");
+        RunLog.Write($"==== 启动到提词窗首帧 {swStart.ElapsedMilliseconds}ms ====");
 
         base.OnStartup(e);
     }

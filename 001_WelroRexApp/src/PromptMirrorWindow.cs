@@ -21,7 +21,6 @@ public sealed class PromptMirrorWindow : Window
     /// from that edge, which a borderless window lacks.
     /// </summary>
     private const int SizeCommand = 0xF000;
-    private const uint WdaExcludeFromCapture = 0x11;
 
     private void AddResizeHandles(Grid layers)
     {
@@ -218,7 +217,7 @@ public sealed class PromptMirrorWindow : Window
             // record that the window may appear in captures.
             if (!NativeMethods.SetWindowDisplayAffinity(
                     new WindowInteropHelper(this).Handle,
-                    WdaExcludeFromCapture))
+                    NativeMethods.WDA_EXCLUDEFROMCAPTURE))
             {
                 Title = "页伴提词分身（采集排除未生效）";
                 RunLog.Write("提词分身采集排除未生效");

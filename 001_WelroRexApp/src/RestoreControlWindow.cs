@@ -82,11 +82,11 @@ internal sealed class RestoreControlWindow : Window
         SourceInitialized += (_, _) =>
         {
             var handle = new WindowInteropHelper(this).Handle;
-            var style = NativeMethods.GetWindowLong(handle, NativeMethods.GwlExStyle);
+            var style = NativeMethods.GetWindowLong(handle, NativeMethods.GWL_EXSTYLE);
             NativeMethods.SetWindowLong(
                 handle,
-                NativeMethods.GwlExStyle,
-                style | NativeMethods.WsExToolWindow | NativeMethods.WsExNoActivate);
+                NativeMethods.GWL_EXSTYLE,
+                style | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE);
             // Applied here because a call made before the handle exists does nothing.
             SetCaptureExcluded(excluded);
         };
@@ -101,8 +101,8 @@ internal sealed class RestoreControlWindow : Window
             && !NativeMethods.SetWindowDisplayAffinity(
                 handle,
                 excluded
-                    ? NativeMethods.WdaExcludeFromCapture
-                    : NativeMethods.WdaNone))
+                    ? NativeMethods.WDA_EXCLUDEFROMCAPTURE
+                    : NativeMethods.WDA_NONE))
         {
             RunLog.Write("恢复操作按钮：采集排除设置失败");
         }

@@ -526,18 +526,18 @@ public sealed class ScriptLibraryWindow : Window
     {
         if (!_showTrash || !FinishPreview()) return;
         var selected = _list.SelectedItems.Cast<LibraryScript>().ToArray();
-        var single = selected.Length == 0;
+        var wholeTrash = selected.Length == 0;
         // 空选择表示清空整个回收站，包括未在当前筛选中显示的稿件。
-        var ids = (single ? (IReadOnlyCollection<long>?)_store.GetTrashIds() : selected.Select(s => s.Id).ToArray()) as IReadOnlyCollection<long>;
+        var ids = wholeTrash ? (IReadOnlyCollection<long>?)_store.GetTrashIds() : selected.Select(s => s.Id).ToArray();
         if (ids is null) { _status.Text = "无法读取回收站，请稍后重试。"; return; }
         if (ids.Count == 0) { _status.Text = "回收站已经为空。"; return; }
         // The wording depends on the case: the whole trash, one named script, or a count of
         // selected scripts.
-        var target = single
+        var target = wholeTrash
             ? $"清空整个回收站的 {ids.Count} 篇稿件，包括未在当前筛选中显示的稿件？"
             : selected.Length == 1 ? $"永久清理「{selected[0].Name}」？" : $"永久清理选中的 {ids.Count} 篇稿件？";
         if (MessageBox.Show(this, target + "\n\n正文、资料、问答和历史版本都会删除，无法从回收站恢复。",
-            single ? "清空回收站" : "永久清理稿件", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+            wholeTrash ? "清空回收站" : "永久清理稿件", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
         // 提示以实际删除的数量为准。
         var deleted = _store.PurgeTrash(ids);

@@ -16,17 +16,17 @@ public sealed class ScriptPicker : Window
     private readonly ListBox _list = new();
     private readonly TextBox _search = new();
     private readonly ScriptStore? _store;
-    private readonly Func<string, ScriptInfo?> _importTxt;
+    private readonly Func<string, ScriptInfo?> _import;
     private List<ScriptInfo> _scripts;
     private List<ScriptInfo> _shown = new();
 
-    public ScriptPicker(List<ScriptInfo> scripts, Func<string, ScriptInfo?> importTxt,
+    public ScriptPicker(List<ScriptInfo> scripts, Func<string, ScriptInfo?> import,
         ScriptStore? store = null, long activeId = 0)
     {
         LibraryDesign.Apply(this);
         _store = store;
         _scripts = scripts;
-        _importTxt = importTxt;
+        _import = import;
         Title = "选择稿件"; Width = 720; Height = 660; MinWidth = 620; MinHeight = 460;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = new SolidColorBrush(Color.FromRgb(244, 246, 250));
@@ -39,7 +39,7 @@ public sealed class ScriptPicker : Window
         libBtn.Click += (_, _) =>
         {
             if (_store is null) return;
-            new ScriptLibraryWindow(_store, activeId, _importTxt) { Owner = this }.ShowDialog();
+            new ScriptLibraryWindow(_store, activeId, _import) { Owner = this }.ShowDialog();
             // The library window may add, delete or reorder scripts, so the list is reloaded from
             // the store after it closes.
             _scripts = _store.ListScripts();
@@ -154,9 +154,9 @@ public sealed class ScriptPicker : Window
     {
         var imported = 0;
         // Unsupported extensions are dropped silently, for both picker and drag-and-drop input.
-        foreach (var f in files.Where(IsTextFile))
+        foreach (var f in files.Where(IsImportable))
         {
-            var info = _importTxt(f);
+            var info = _import(f);
             if (info is null) continue;
             imported++;
             // An import that returns an existing id replaces that entry in place; a new one goes
@@ -173,7 +173,7 @@ public sealed class ScriptPicker : Window
         Reload(); _list.SelectedIndex = _shown.Count > 0 ? 0 : -1;
     }
 
-    private static bool IsTextFile(string path) => ScriptImporter.Supports(path);
+    private static bool IsImportable(string path) => ScriptImporter.Supports(path);
 
     private void Confirm()
     {

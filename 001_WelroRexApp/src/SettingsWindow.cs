@@ -310,7 +310,7 @@ public sealed class SettingsWindow : Window
         root.Children.Add(MakeSlider(0, 100, (1 - _s.BackdropOpacity) * 100,
             v => { _s.BackdropOpacity = Math.Round(1 - v / 100.0, 2); _apply(); },
             v => $"{v:0}%", "背景透明度"));
-        var playerButton = new Button
+        var numberBoardButton = new Button
         {
             Content = "打开数字选稿板",
             ToolTip = $"快捷键：{_s.HotkeyBindings.GetValueOrDefault("numberBoard", "Alt+N")}",
@@ -318,14 +318,14 @@ public sealed class SettingsWindow : Window
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 12, 0, 0)
         };
-        playerButton.Click += (_, _) =>
+        numberBoardButton.Click += (_, _) =>
         {
             // The window closes first. The board is then queued on the dispatcher, so it opens
             // after this window is gone rather than beneath a topmost settings window.
             Close();
             Dispatcher.BeginInvoke(() => AppServices.Current?.ShowNumberBoard());
         };
-        root.Children.Add(playerButton);
+        root.Children.Add(numberBoardButton);
 
         // ---------------- 分组导航 ----------------
         // 设置项已经足够多. 页签让每类设置都拿到完整宽度和焦点，不再让单个滚动条穿过所有无关内容。

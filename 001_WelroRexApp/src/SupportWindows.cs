@@ -423,11 +423,11 @@ static class SupportWindows
         var notes = TextArea(132, true);
         notes.Visibility = Visibility.Collapsed;
         var actionBar = new WrapPanel();
-        var check2 = ActionButton("检查更新");
+        var manifestCheck = ActionButton("检查更新");
         var download = ActionButton("打开下载页面");
         download.Visibility = Visibility.Collapsed;
-        check2.IsEnabled = endpoint is not null;
-        actionBar.Children.Add(check2);
+        manifestCheck.IsEnabled = endpoint is not null;
+        actionBar.Children.Add(manifestCheck);
         actionBar.Children.Add(download);
         stack.Children.Add(Label($"当前版本 {SupportChannel.CurrentVersion}"));
         stack.Children.Add(status);
@@ -436,18 +436,18 @@ static class SupportWindows
 
         // Non-null while a check runs; it blocks repeated clicks and lets closing cancel the
         // request.
-        var updates = (CancellationTokenSource?)null;
+        CancellationTokenSource? runningCheck = null;
         Uri? target = null;
-        window.Closed += (_, _) => updates?.Cancel();
-        check2.Click += async (_, _) =>
+        window.Closed += (_, _) => runningCheck?.Cancel();
+        manifestCheck.Click += async (_, _) =>
         {
             // Ignores clicks while unconfigured or while a check is already running.
-            if (endpoint is null || updates is not null) return;
+            if (endpoint is null || runningCheck is not null) return;
             using var request = new CancellationTokenSource();
             try
             {
-                updates = request;
-                check2.IsEnabled = false;
+                runningCheck = request;
+                manifestCheck.IsEnabled = false;
                 download.Visibility = notes.Visibility = Visibility.Collapsed;
                 target = null;
                 status.Text = "正在检查更新…";
@@ -473,9 +473,9 @@ static class SupportWindows
             }
             finally
             {
-                updates = null;
+                runningCheck = null;
                 // The button stays disabled after cancellation, since the window is closing.
-                if (!request.IsCancellationRequested) check2.IsEnabled = true;
+                if (!request.IsCancellationRequested) manifestCheck.IsEnabled = true;
             }
         };
         download.Click += (_, _) =>

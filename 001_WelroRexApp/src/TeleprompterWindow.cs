@@ -758,7 +758,7 @@ public sealed class TeleprompterWindow : Window
     private void SetExcluded(bool excluded)
     {
         _excluded = excluded;
-        var affinity = excluded ? NativeMethods.WdaExcludeFromCapture : NativeMethods.WdaNone;
+        var affinity = excluded ? NativeMethods.WDA_EXCLUDEFROMCAPTURE : NativeMethods.WDA_NONE;
         var ok = NativeMethods.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, affinity);
         _restore?.SetCaptureExcluded(excluded);
         if (!ok) RunLog.Write("提词屏采集排除设置失败");

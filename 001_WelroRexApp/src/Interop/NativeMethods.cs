@@ -2,15 +2,14 @@ using System.Runtime.InteropServices;
 
 namespace WelroRex.App.Interop;
 
-/// <summary>窗口样式、位置、采集排除与全局快捷键用到的 Win32 调用（两种常量写法并存）。</summary>
+/// <summary>窗口样式、位置、采集排除与全局快捷键用到的 Win32 调用。</summary>
 internal static class NativeMethods
 {
-    public const int GWL_EXSTYLE = -20, GwlExStyle = GWL_EXSTYLE;
+    public const int GWL_EXSTYLE = -20;
     public const int WS_EX_TRANSPARENT = 0x20, WS_EX_TOOLWINDOW = 0x80, WS_EX_LAYERED = 0x80000, WS_EX_NOACTIVATE = 0x08000000;
-    public const int WsExToolWindow = WS_EX_TOOLWINDOW, WsExNoActivate = WS_EX_NOACTIVATE;
     public const uint SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10;
     public static readonly IntPtr HWND_TOPMOST = new(-1);
-    public const uint WDA_NONE = 0x0, WDA_EXCLUDEFROMCAPTURE = 0x11, WdaNone = WDA_NONE, WdaExcludeFromCapture = WDA_EXCLUDEFROMCAPTURE;
+    public const uint WDA_NONE = 0x0, WDA_EXCLUDEFROMCAPTURE = 0x11;
     public const int WM_HOTKEY = 0x0312;
     public const uint MOD_NOREPEAT = 0x4000;
 

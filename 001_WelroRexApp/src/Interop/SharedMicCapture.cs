@@ -58,7 +58,7 @@ internal sealed class SharedMicCapture(int index) : ISharedMicCapture, IDisposab
         };
         _capture.RecordingStopped += (_, e) => { if (e.Exception != null) Faulted?.Invoke("共享采集停止: " + e.Exception.Message); };
         try { _capture.StartRecording(); }
-        catch (System.Runtime.InteropServices.COMException exception) when (exception.HResult == -2004287478)
+        catch (System.Runtime.InteropServices.COMException exception) when (exception.HResult == NAudio.CoreAudioApi.Interfaces.AudioClientErrorCode.DeviceInUse)
         {
             throw new InvalidOperationException("麦克风被其他软件独占，请关闭该设备的独占模式并重启占用软件后重试", exception);
         }

@@ -60,8 +60,8 @@ public sealed class LinePool
     private bool _hasRendered;
     private object? _mirrorFrame;
 
-    private Brush CurBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0xD5, 0x4A));
-    private Brush CurLineBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0xFF, 0xFF));
+    private Brush _readBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0xD5, 0x4A));
+    private Brush _textBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0xFF, 0xFF));
 
     private record DisplayRow(int Line, int Start, string Text);
 
@@ -275,9 +275,9 @@ public sealed class LinePool
         // Step is recomputed here because line spacing changed it; with the default font 40 × 1.75
         // gives 70.
         _step = _fontSize * _lineSpacing;
-        CurLineBrush = (Brush)new BrushConverter().ConvertFromString(
+        _textBrush = (Brush)new BrushConverter().ConvertFromString(
             QuestionDisplaySettings.IsColor(textColor) ? textColor! : "#FFFFFF")!;
-        CurBrush = (Brush)new BrushConverter().ConvertFromString(
+        _readBrush = (Brush)new BrushConverter().ConvertFromString(
             QuestionDisplaySettings.IsColor(readColor) ? readColor! : "#FFD54A")!;
         if (spacingChanged)
             BuildRows();
@@ -331,7 +331,7 @@ public sealed class LinePool
         var frame = (source._lines, source.Current, source._lastK, steps, source._autoFraction,
             source._automaticVisual, source._previewDocument,
             source._fontSize, source._letterSpacing, source._lineSpacing,
-            source._blocks[0].TextAlignment, source.CurLineBrush, source.CurBrush,
+            source._blocks[0].TextAlignment, source._textBrush, source._readBrush,
             source._guideRatio, source._refLine.Stroke, source._refLine.StrokeDashArray,
             source._refLine.Visibility, _host.ActualWidth, _host.ActualHeight);
         if (frame.Equals(_mirrorFrame))
@@ -349,8 +349,8 @@ public sealed class LinePool
         _step = source._step;
         _footOffset = source._footOffset;
         _guideRatio = source._guideRatio;
-        CurLineBrush = source.CurLineBrush;
-        CurBrush = source.CurBrush;
+        _textBrush = source._textBrush;
+        _readBrush = source._readBrush;
         _refLine.Stroke = source._refLine.Stroke;
         _refLine.StrokeDashArray = source._refLine.StrokeDashArray;
         _refLine.Visibility = source._refLine.Visibility;
@@ -464,7 +464,7 @@ public sealed class LinePool
 
             var isCurrent = lineIndex == targetRow && !_automaticVisual;
             var text = _rows[lineIndex].Text;
-            var lineBrush = isCurrent ? CurBrush : CurLineBrush;
+            var lineBrush = isCurrent ? _readBrush : _textBrush;
             // 字间距：行内逐字加宽。
             if (_letterSpacing > 0 || _spaced[i] != null)
             {
@@ -570,7 +570,7 @@ public sealed class LinePool
                 if (!widths.TryGetValue(element, out var elementWidth))
                 {
                     elementWidth = new FormattedText(element, CultureInfo.CurrentCulture,
-                        FlowDirection.LeftToRight, typeface, _fontSize, CurLineBrush,
+                        FlowDirection.LeftToRight, typeface, _fontSize, _textBrush,
                         VisualTreeHelper.GetDpi(_host).PixelsPerDip).WidthIncludingTrailingWhitespace;
                     widths[element] = elementWidth;
                 }
