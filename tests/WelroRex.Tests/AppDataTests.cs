@@ -4,7 +4,7 @@ using WelroRex.Core.Storage;
 
 namespace WelroRex.Tests;
 
-/// <summary>The App's data pack, hot keys and settings rules (files compiled in from 001_WelroRexApp).</summary>
+/// <summary>The App's data pack, hot keys and settings rules (files compiled in from WelroRexApp).</summary>
 public sealed class AppDataTests : IDisposable
 {
     private readonly TempFolder _dir = new();
